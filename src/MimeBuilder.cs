@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MimeKit;
 using XstReader;
+using ElementProperties = XstReader.ElementProperties;
 
 namespace MailboxRescue.Core;
 

@@ -21,8 +21,8 @@ public sealed class MsgStore : MailStore
         if (files.Count == 0) throw new MailStoreException("No .msg files to open.");
         // With several files the folder of the first one stands as the store path; files may come
         // from different folders, and only their full paths in the handle are used to read them.
-        var store = new MsgStore { FilePath = files.Count == 1 ? files[0] : Path.GetDirectoryName(files[0])! };
-        store.FileBytes = files.Sum(f => new FileInfo(f).Length);
+        var store = new MsgStore { FilePath = files.Count == 1 ? files[0] : Path.GetDirectoryName(files[0])!,
+            FileBytes = files.Sum(f => new FileInfo(f).Length) };
         var title = files.Count == 1 ? Path.GetFileName(files[0]) : files.Count + " .msg files";
         store.Root = new FolderNode { Name = title, Path = "", MessageCount = files.Count, Handle = files };
         store.FolderCount = 1;

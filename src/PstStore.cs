@@ -166,13 +166,13 @@ public sealed class PstStore : MailStore
         {
             body = plainText;
         }
-        else if (file?.Format == XstMessageBodyFormat.HTML)
+        else if (file?.Format == XstMessageBodyFormat.Html)
         {
             body = TextUtil.HtmlToText(file.Text);
             bodyNote = "Formatted (HTML) message, shown as plain text. " +
                        "Exports keep the original formatting.";
         }
-        else if (file?.Format == XstMessageBodyFormat.RTF)
+        else if (file?.Format == XstMessageBodyFormat.Rtf)
         {
             body = TextUtil.RtfToText(file.Text);
             bodyNote = "Rich-text message, shown as plain text. Exports keep the original formatting.";
