@@ -216,16 +216,20 @@ namespace XstReader
             }
         }
 
-        /// <summary>The embedded message, or null when libpff has none.</summary>
+        /// <summary>
+        /// The embedded message, or null when libpff has none. libpff hands it out once for each
+        /// opened attachment, so the one item is kept.
+        /// </summary>
         public XstMessage? AttachedEmailMessage
         {
             get
             {
                 if (!IsEmail) return null;
-                var item = new PffItem(_item, (IntPtr a, ref IntPtr m, ref IntPtr e) => Pff.libpff_attachment_get_item(a, ref m, ref e));
-                return item.Ptr == IntPtr.Zero ? null : new XstMessage(item);
+                _embedded ??= new PffItem(_item, (IntPtr a, ref IntPtr m, ref IntPtr e) => Pff.libpff_attachment_get_item(a, ref m, ref e));
+                return _embedded.Ptr == IntPtr.Zero ? null : new XstMessage(_embedded);
             }
         }
+        private PffItem? _embedded;
 
         /// <summary>Copies the attachment's bytes, read in chunks from its start.</summary>
         public void SaveToStream(Stream stream)
