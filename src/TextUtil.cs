@@ -9,22 +9,14 @@ namespace MailboxRescue.Core;
 /// </summary>
 internal static partial class TextUtil
 {
-    /// <summary>Windows refuses these as names whatever their extension, so they get a trailing underscore.</summary>
-    private static readonly HashSet<string> DeviceNames = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
-        "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9",
-    };
-
     /// <summary>
     /// A file or folder name valid on Windows and Linux: characters either refuses become "_",
     /// white space is folded, trailing dots and spaces go, and the rest is cut to maxLength.
     /// </summary>
     public static string SafeName(string? text, int maxLength, string fallback)
     {
-        var name = WhiteSpace().Replace(NotInName().Replace(text ?? "", "_"), " ").Trim().TrimEnd('.', ' ');
+        var name = NotInName().Replace(WhiteSpace().Replace(text ?? "", " "), "_").Trim().TrimEnd('.', ' ');
         if (name.Length > maxLength) name = name[..maxLength].TrimEnd('.', ' ');
-        if (DeviceNames.Contains(name.Split('.')[0])) name += "_";
         return name.Length > 0 ? name : fallback;
     }
 

@@ -156,7 +156,7 @@ namespace XstReader
         private string? Text(uint tag) => Pff.String(_item.Ptr, 0, tag);
     }
 
-    /// <summary>The recipient table, split by PidTagRecipientType (1 To, 2 Cc, 3 Bcc).</summary>
+    /// <summary>The recipient table, split by PidTagRecipientType (1 To, 2 Cc, 3 Bcc in its low bits; high bits are flags).</summary>
     public sealed class XstRecipients
     {
         private const uint PidTagRecipientType = 0x0C15;
