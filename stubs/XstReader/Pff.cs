@@ -68,10 +68,10 @@ internal static class Pff
     }
 
     /// <summary>A NUL-terminated buffer as text.</summary>
-    internal static string Text(byte[] bytes, Encoding? encoding = null)
+    internal static string Text(byte[] bytes)
     {
         int end = Array.IndexOf(bytes, (byte)0);
-        return (encoding ?? Encoding.UTF8).GetString(bytes, 0, end < 0 ? bytes.Length : end);
+        return Encoding.UTF8.GetString(bytes, 0, end < 0 ? bytes.Length : end);
     }
 
     internal static void Free(ref IntPtr item)
