@@ -86,7 +86,9 @@ public static class Exporter
                 if (folder.Error != null)
                     Problem(r, fr, folder, 0, "", folder.Error);
 
-                if (folder.MessageCount == 0)
+                // A folder that declares no messages is skipped only when it yields none, so a
+                // damaged zero count cannot hide readable messages.
+                if (folder.MessageCount == 0 && !MailStore.SafeGet(() => store.EnumerateItems(folder).Any()))
                     continue;
 
                 var emlSubDir = o.Eml ? Path.Combine(dir, "EML", rel) : null;
@@ -172,7 +174,12 @@ public static class Exporter
                         // A message that could not be read at all never reaches the loop; the
                         // declared count is the only way to surface it.
                         if (fr.Read != fr.Declared)
+                        {
                             Problem(r, fr, folder, 0, "", $"The folder says it holds {fr.Declared:N0} messages, but {fr.Read:N0} could be read.");
+                            // Messages that were never read are given up on, so progress still
+                            // reaches the declared total.
+                            done += Math.Max(0, fr.Declared - fr.Read);
+                        }
                     }
                 }
                 finally

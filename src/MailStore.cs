@@ -68,8 +68,12 @@ public abstract class MailStore : IDisposable
         // running has to watch its own token.
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         // The gate is released only after the work finishes, so one slow operation blocks all the
-        // others.
-        try { return await Task.Run(work, ct).ConfigureAwait(false); }
+        // others. Work that waited while the store was disposed finds it disposed here.
+        try
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            return await Task.Run(work, ct).ConfigureAwait(false);
+        }
         finally { _gate.Release(); }
     }
 
@@ -139,10 +143,13 @@ public abstract class MailStore : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
+        // Waits for the operation that holds the gate, so the reader is never torn down under it.
+        _gate.Wait();
         _disposed = true;
-        // A failure in the reader is ignored so the gate is still released and disposed.
+        // A failure in the reader is ignored so the gate is still released; it is not disposed,
+        // because operations still waiting for it must get through to find the store disposed.
         try { DisposeReader(); } catch { }
-        _gate.Dispose();
+        _gate.Release();
     }
 }
 

@@ -56,6 +56,11 @@ public sealed class PstStore : MailStore
                 "This doesn't look like an Outlook data file (.pst or .ost), or it is damaged: " +
                 e.Message, e);
         }
+        catch
+        {
+            store?.Dispose();
+            throw;
+        }
     }
 
     private FolderNode BuildTree(XstFolder folder, FolderNode? parent)
@@ -116,10 +121,6 @@ public sealed class PstStore : MailStore
         // Preallocates from the declared count, capped at 200,000, so that a damaged, huge count
         // can't reserve excess memory. Rows beyond the cap still get added.
         var result = new List<MessageRow>(Math.Min(folder.MessageCount, 200_000));
-        // A declared count of 0 skips enumeration entirely, so a folder that declares 0 but holds
-        // messages returns no rows.
-        if (folder.MessageCount == 0)
-            return result;
 
         int number = 0;
 

@@ -51,6 +51,12 @@ public class ExportTests
         // No transport headers here: the envelope is rebuilt and the Exchange sender repaired.
         Assert.Equal((0L, 1L), (r.UsedOriginalHeaders, r.RebuiltHeaders));
         Assert.Contains("From: Terry Mahaffey <terrymah@exchange.invalid>", eml);
+
+        // A folder whose stored count read as zero still exports what it holds, and is not complete.
+        var folder = TestData.Folder(store, "Top of Personal Folders/Folder");
+        var zero = new FolderNode { Name = folder.Name, Path = folder.Path, MessageCount = 0, Parent = folder.Parent, Handle = folder.Handle };
+        var z = await Exporter.RunAsync(store, All(TestData.TempDir(), zero), null!);
+        Assert.Equal((0L, 1L, false), (z.Declared, z.Exported, z.Complete));
     }
 
     [Fact]

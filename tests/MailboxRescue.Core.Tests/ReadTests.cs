@@ -83,6 +83,28 @@ public class ReadTests
     }
 
     [Fact]
+    public async Task Dispose_waits_for_a_running_search_and_later_calls_find_the_store_disposed()
+    {
+        var store = MailStore.Open(TestData.File("sample1.pst"));
+        var inSearch = new ManualResetEventSlim();
+        var go = new ManualResetEventSlim();
+        // Holds the search on the worker thread after its last folder, still under the gate.
+        var search = store.SearchAsync("sample", new SyncProgress<int>(n =>
+        {
+            if (n == store.FolderCount) { inSearch.Set(); go.Wait(); }
+        }));
+        inSearch.Wait();
+        var dispose = Task.Run(store.Dispose);
+        await Task.Delay(200);
+        Assert.False(dispose.IsCompleted);
+
+        go.Set();
+        Assert.Single(await search);
+        await dispose.WaitAsync(TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => store.GetMessagesAsync(store.Root));
+    }
+
+    [Fact]
     public async Task A_released_pst_row_is_read_again()
     {
         using var store = MailStore.Open(TestData.File("submessage.pst"));
