@@ -1,5 +1,3 @@
-using XstReader;
-
 namespace MailboxRescue.Core;
 
 public sealed class FolderNode
