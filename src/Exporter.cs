@@ -109,7 +109,7 @@ public static class Exporter
                     }
                     enumerator = store.EnumerateItems(folder).GetEnumerator();
                 }
-                catch (Exception ex) when ((ex is not OperationCanceledException))
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     mbox?.Dispose();
                     Problem(r, fr, folder, 0, "", $"This folder could not be exported ({ex.Message}).");
@@ -290,7 +290,7 @@ public static class Exporter
             {
                 // Without separate files the attachments count as written because they travel
                 // inside the EML/MBOX; an empty EML/MBOX choice still counts them.
-                written = expected; // Attachments are written into the EML/MBOX
+                written = expected;
             }
             fr.AttachmentsWritten += written;
             report.AttachmentsWritten += written;
@@ -302,7 +302,7 @@ public static class Exporter
                     .Where(s => !string.IsNullOrEmpty(s)));
                 string[] cells = [TextUtil.Csv(folder.Path), number.ToString(CultureInfo.InvariantCulture),
                     TextUtil.Csv(m.DateUtc?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? ""),
-                    TextUtil.Csv((message.From?.ToString()!)), TextUtil.Csv((message.To?.ToString()!)), TextUtil.Csv((message.Cc?.ToString()!)),
+                    TextUtil.Csv(message.From?.ToString()), TextUtil.Csv(message.To?.ToString()), TextUtil.Csv(message.Cc?.ToString()),
                     TextUtil.Csv(subject), expected.ToString(CultureInfo.InvariantCulture), TextUtil.Csv(names),
                     TextUtil.Csv(message.MessageId ?? ""), TextUtil.Csv(emlFile == null ? "" : Path.Combine("EML", rel, emlFile))];
                 csv.WriteLine(string.Join(",", cells));
@@ -352,24 +352,23 @@ public static class Exporter
         var d = mime.Date != default ? mime.Date : DateTimeOffset.UnixEpoch;
         var ts = d.UtcDateTime;
         var fromLine = $"From {sender} {ts.ToString("ddd MMM ", CultureInfo.InvariantCulture)}{ts.Day,2} {ts.ToString("HH:mm:ss yyyy", CultureInfo.InvariantCulture)}\n";
-        var lineBytes = Encoding.ASCII.GetBytes(fromLine);
-        mbox.Write(lineBytes);
+        mbox.Write(Encoding.ASCII.GetBytes(fromLine));
 
         // One pass over the serialised bytes: escape only "From " occurrences that begin a
         // line, but write the segments between them in place (no full-buffer copies).
-        var ms = message.GetBuffer();
+        var buffer = message.GetBuffer();
         // GetBuffer can be longer than the data, so only the first Length bytes are scanned.
         int len = (int)message.Length;
         int lineStart = 0;
         // Runs one step past the end so a last line with no newline is still checked and written.
         for (int i = 0; i <= len; i++)
         {
-            if (i == len || ms[i] == (byte)'\n')
+            if (i == len || buffer[i] == (byte)'\n')
             {
                 int l = i - lineStart;
-                if (IsFromLine(ms, lineStart, l))
+                if (IsFromLine(buffer, lineStart, l))
                     mbox.WriteByte((byte)'>');
-                mbox.Write(ms, lineStart, l);
+                mbox.Write(buffer, lineStart, l);
                 // No newline is added after the last segment; the terminator below handles the end
                 // of the message.
                 if (i < len) mbox.WriteByte((byte)'\n');
@@ -378,7 +377,7 @@ public static class Exporter
         }
         // Every message is terminated with a newline (required by the format) plus a blank
         // separator line: clients that strip the trailing "\n\n" off a body need the first one.
-        if (len == 0 || ms[len - 1] != (byte)'\n') mbox.WriteByte((byte)'\n');
+        if (len == 0 || buffer[len - 1] != (byte)'\n') mbox.WriteByte((byte)'\n');
         mbox.WriteByte((byte)'\n');
     }
 

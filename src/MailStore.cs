@@ -50,7 +50,7 @@ public abstract class MailStore : IDisposable
         // IsSupportedFile does not accept.
         return path.EndsWith(".msg", StringComparison.OrdinalIgnoreCase)
             ? MsgStore.OpenFiles([path])
-            : (MailStore)PstStore.OpenFile(path);
+            : PstStore.OpenFile(path);
     }
 
     public static MailStore OpenMsgFiles(IEnumerable<string> paths) => MsgStore.OpenFiles(paths.ToList());

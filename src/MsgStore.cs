@@ -50,7 +50,7 @@ public sealed class MsgStore : MailStore
     /// Handle always holds the file list built by OpenFiles or Scan, in the order the rows are
     /// numbered.
     /// </summary>
-    private static List<string> Files(FolderNode f) => (List<string>)f.Handle!;
+    private static List<string> Files(FolderNode f) => (List<string>)f.Handle;
 
     internal override List<MessageRow> ReadRows(FolderNode folder, CancellationToken ct)
     {
@@ -100,7 +100,7 @@ public sealed class MsgStore : MailStore
 
     internal override MessageDetail BuildDetail(MessageRow row)
     {
-        var path = (string)row.Handle!;
+        var path = (string)row.Handle;
         using var m = new MsgReader.Outlook.Storage.Message(path, FileAccess.Read);
         string body;
         string note = "";
@@ -170,7 +170,7 @@ public sealed class MsgStore : MailStore
 
     internal override void WriteAttachment(AttachmentInfo att, Stream destination)
     {
-        var (path, i) = ((string, int))att.Handle!;
+        var (path, i) = ((string, int))att.Handle;
         using var m = new MsgReader.Outlook.Storage.Message(path, FileAccess.Read);
         switch (m.Attachments[i])
         {
@@ -303,7 +303,7 @@ public sealed class MsgStore : MailStore
     }
 
     /// <summary>A message from a loose .msg, opened on first use.</summary>
-    private sealed class MsgItem : IMailItem, IDisposable
+    private sealed class MsgItem : IMailItem
     {
         private readonly string path;
         private MsgReader.Outlook.Storage.Message? _m;

@@ -114,7 +114,7 @@ public sealed class PstStore : MailStore
         return node;
     }
 
-    private static XstFolder Folder(FolderNode f) => (XstFolder)f.Handle!;
+    private static XstFolder Folder(FolderNode f) => (XstFolder)f.Handle;
 
     internal override List<MessageRow> ReadRows(FolderNode folder, CancellationToken ct)
     {
@@ -154,7 +154,7 @@ public sealed class PstStore : MailStore
 
     internal override MessageDetail BuildDetail(MessageRow row)
     {
-        var message = (XstMessage)row.Handle!;
+        var message = (XstMessage)row.Handle;
 
         string body;
         string bodyNote = "";
@@ -162,25 +162,25 @@ public sealed class PstStore : MailStore
         // The stored plain-text property takes priority. HTML or RTF is converted only when it is
         // blank or whitespace.
         string? plainText = message.Properties[PropertyCanonicalName.PidTagBody]?.Value as string;
-        var file = SafeGet(() => message.Body);
+        var storedBody = SafeGet(() => message.Body);
         if (!string.IsNullOrWhiteSpace(plainText))
         {
             body = plainText;
         }
-        else if (file?.Format == XstMessageBodyFormat.Html)
+        else if (storedBody?.Format == XstMessageBodyFormat.Html)
         {
-            body = TextUtil.HtmlToText(file.Text);
+            body = TextUtil.HtmlToText(storedBody.Text);
             bodyNote = "Formatted (HTML) message, shown as plain text. " +
                        "Exports keep the original formatting.";
         }
-        else if (file?.Format == XstMessageBodyFormat.Rtf)
+        else if (storedBody?.Format == XstMessageBodyFormat.Rtf)
         {
-            body = TextUtil.RtfToText(file.Text);
+            body = TextUtil.RtfToText(storedBody.Text);
             bodyNote = "Rich-text message, shown as plain text. Exports keep the original formatting.";
         }
         else
         {
-            body = file?.Text ?? "";
+            body = storedBody?.Text ?? "";
         }
 
         if (message.IsEncryptedOrSigned)
@@ -219,7 +219,7 @@ public sealed class PstStore : MailStore
 
     internal override void WriteAttachment(AttachmentInfo att, Stream destination)
     {
-        var a = (XstAttachment)att.Handle!;
+        var a = (XstAttachment)att.Handle;
 
         // An embedded .msg is available as a rebuilt message and goes out as MIME.
         if (att is { IsEmbeddedMessage: true } && a.AttachedEmailMessage != null)
@@ -234,7 +234,7 @@ public sealed class PstStore : MailStore
     // A freshly read XstMessage is a per-item handle: dropping the contents after the row has
     // been handed to the caller keeps memory bounded on a file with hundreds of thousands of
     // messages.
-    internal override void Release(MessageRow row) => ((XstMessage)row.Handle!).ClearContents();
+    internal override void Release(MessageRow row) => ((XstMessage)row.Handle).ClearContents();
 
     internal override IEnumerable<IMailItem> EnumerateItems(FolderNode folder)
     {
@@ -249,7 +249,7 @@ public sealed class PstStore : MailStore
     /// <summary>
     /// One message for export. Dispose drops the contents that were read for it.
     /// </summary>
-    private sealed class PstItem : IMailItem, IDisposable
+    private sealed class PstItem : IMailItem
     {
         private readonly XstMessage _m;
         public PstItem(XstMessage m) => _m = m;

@@ -1,5 +1,3 @@
-using MailboxRescue.Core;
-
 namespace MailboxRescue.Core.Tests;
 
 /// <summary>The shared test mailboxes, found by walking up from the test's folder, and temp folders.</summary>
